@@ -1,0 +1,65 @@
+using System;
+using System.EnterpriseServices;
+
+namespace ElleVel.Transactions
+{
+    /// <summary>
+    /// Base class for transactions that can be committed, rolled back and disposed.
+    /// </summary>
+    public abstract class TransactionBase : IDisposable
+    {
+        /// <summary>
+        /// Stays false until a derived class sets IsNested.
+        /// </summary>
+        bool isNested;
+
+        /// <summary>
+        /// Commit a transaction.
+        /// </summary>
+        public abstract void Commit();
+
+        /// <summary>
+        /// Rollback a transaction operation.
+        /// </summary>
+        public abstract void Rollback();
+
+        /// <summary>
+        /// Implement IDiposable.
+        /// </summary>
+        protected abstract void Dispose(bool disposing);
+
+        /// <summary>
+        /// Gets or sets whether the transaction is nested.
+        /// </summary>
+        protected bool IsNested
+        {
+            get { return isNested; }
+            set { isNested = value; }
+        }
+
+        /// <summary>
+        /// Destructor.
+        /// </summary>
+        ~TransactionBase()
+        {
+            // Passing false tells overrides that other managed objects may already be finalized
+            // and must not be touched.
+            Dispose(false);
+        }
+
+        #region IDisposable Members
+
+        /// <summary>
+        /// Closes the transaction scope.
+        /// </summary>
+        public void Dispose()
+        {
+            Dispose(true);
+            // Runs only after Dispose(true) returns, so if cleanup throws, the finalizer still
+            // calls Dispose(false) later.
+            GC.SuppressFinalize(this);
+        }
+
+        #endregion
+    }
+}
