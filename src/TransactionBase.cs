@@ -6,13 +6,8 @@ namespace ElleVel.Transactions
     /// <summary>
     /// Base class for transactions that can be committed, rolled back and disposed.
     /// </summary>
-    public abstract class TransactionBase : IDisposable
+    public abstract partial class TransactionBase : IDisposable
     {
-        /// <summary>
-        /// Stays false until a derived class sets IsNested.
-        /// </summary>
-        bool isNested;
-
         /// <summary>
         /// Commit a transaction.
         /// </summary>
@@ -27,15 +22,6 @@ namespace ElleVel.Transactions
         /// Implement IDiposable.
         /// </summary>
         protected abstract void Dispose(bool disposing);
-
-        /// <summary>
-        /// Gets or sets whether the transaction is nested.
-        /// </summary>
-        protected bool IsNested
-        {
-            get { return isNested; }
-            set { isNested = value; }
-        }
 
         /// <summary>
         /// Destructor.
