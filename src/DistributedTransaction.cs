@@ -75,9 +75,10 @@ namespace ElleVel.Transactions
 		{
             if (disposing && !IsNested)
             {
-                // The thread slot is not cleared here, so Current still returns this instance
-                // after disposal.
+                // Clearing the slot lets the next DistributedTransaction on this thread enter its
+                // own domain instead of nesting inside a disposed one.
                 ServiceDomain.Leave();
+                Thread.SetData(Thread.GetNamedDataSlot("DistributedTransaction"), null);
             }
 		}
 	}
