@@ -13,6 +13,7 @@ namespace ElleVel.Transactions
         private string connectionStringName;
 		private SqlConnection connection;
 		private SqlTransaction transaction;
+		private LocalTransaction outer;
 
         /// <summary>
         /// Creates a new instance. Uses default parameters for isolation level and connection string name.
@@ -38,10 +39,20 @@ namespace ElleVel.Transactions
 				// so this line throws before any connection is opened.
 				string connectionString = ConfigurationManager.ConnectionStrings[connectionStringName].ConnectionString;
 				connection = new SqlConnection(connectionString);
-				connection.Open();
-				transaction = connection.BeginTransaction(isolationLevel);
+				try
+				{
+					connection.Open();
+					transaction = connection.BeginTransaction(isolationLevel);
+				}
+				catch
+				{
+					// No instance reaches the caller to dispose it.
+					connection.Dispose();
+					throw;
+				}
 				// Registered only after the transaction has begun, so a failed open or begin
 				// leaves no half-built instance as the ambient one.
+				outer = Current;
 				Thread.SetData(Thread.GetNamedDataSlot("LocalTransaction"), this);
 			}
             else
@@ -109,13 +120,13 @@ namespace ElleVel.Transactions
         /// </summary>
 		protected override void Dispose(bool disposing)
 		{
-			// Clearing the slot here lets the next LocalTransaction on this thread open a fresh
-			// connection instead of nesting inside a disposed one.
+			// Handing the slot back to the outer instance, or null, lets the next LocalTransaction
+			// on this thread nest in one still open instead of a disposed one.
 			if (disposing && !IsNested)
 			{
 				transaction.Dispose();
 				connection.Dispose();
-				Thread.SetData(Thread.GetNamedDataSlot("LocalTransaction"), null);
+				Thread.SetData(Thread.GetNamedDataSlot("LocalTransaction"), outer);
 			}
 		}
 	}

@@ -103,13 +103,16 @@ namespace ElleVel.Transactions.Tests
 		{
 			Scalar("CREATE TABLE LocalOther (Id int)", null, "Other");
 			using (var outer = new LocalTransaction())
-			using (var other = new LocalTransaction(IsolationLevel.Serializable, "Other"))
 			{
-				Assert.False(other.IsNested);
-				Assert.NotSame(outer.Connection, other.Connection);
-				Assert.Equal(IsolationLevel.Serializable, other.Transaction.IsolationLevel);
-				Insert(other, "LocalOther");
-				other.Commit();
+				using (var other = new LocalTransaction(IsolationLevel.Serializable, "Other"))
+				{
+					Assert.False(other.IsNested);
+					Assert.NotSame(outer.Connection, other.Connection);
+					Assert.Equal(IsolationLevel.Serializable, other.Transaction.IsolationLevel);
+					Insert(other, "LocalOther");
+					other.Commit();
+				}
+				Assert.Same(outer, LocalTransaction.Current);
 				outer.Rollback();
 			}
 			Assert.Equal(1, Scalar("SELECT COUNT(*) FROM LocalOther", null, "Other"));
